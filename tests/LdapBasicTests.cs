@@ -12,10 +12,10 @@ namespace NORVOLIA
     {
         static string setting(string key) { return ConfigurationManager.AppSettings[key]; }
 
-        static LdapBasic connect()
+        static LdapBasic connect(string password = null)
         {
             LdapBasic ldap = new LdapBasic();
-            ldap.binds(setting("LDAP.Server"), int.Parse(setting("LDAP.Port")), setting("LDAP.BaseDN"), setting("LDAP.Pwd"));
+            ldap.binds(setting("LDAP.Server"), int.Parse(setting("LDAP.Port")), setting("LDAP.BaseDN"), password ?? setting("LDAP.Pwd"));
             return ldap;
         }
 
@@ -28,8 +28,7 @@ namespace NORVOLIA
         [Fact]
         public void bindsRefusesAWrongServicePassword()
         {
-            Exception e = Assert.Throws<Exception>(() => new LdapBasic().binds(setting("LDAP.Server"),
-                int.Parse(setting("LDAP.Port")), setting("LDAP.BaseDN"), "wrong"));
+            Exception e = Assert.Throws<Exception>(() => connect("wrong"));
             Assert.StartsWith("1:", e.Message);
         }
 
