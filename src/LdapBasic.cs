@@ -165,8 +165,7 @@ namespace NORVOLIA
         public string getUserOUID(string userID)
         {
             // Returns the value of the first ou component after the user's own. Example:
-            // "cn=u1,ou=IT,o=NORVOLIA" gives "IT". The DN must hold ",ou=" followed by another
-            // comma.
+            // "cn=u1,ou=IT,o=NORVOLIA" gives "IT". A user with no ou in its DN gives null.
             string user_dn = getUserDn(userID);
             if (StrUtil.isEmpty(user_dn))
             {
@@ -175,6 +174,7 @@ namespace NORVOLIA
             
             //略過cn，直接取uid
             int i = user_dn.IndexOf(",ou=");
+            if (i < 0) return null;
             int j = user_dn.IndexOf(",",i+2);
             return user_dn.Substring(i+4,j-i-4);
             

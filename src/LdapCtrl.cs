@@ -39,6 +39,7 @@ namespace NORVOLIA
         /// </summary>
         public void bind(String _ip, int _port, String _sid, String _password)
         {
+            clearConnection();
             this.useSSL = false;
             this.ip = _ip;
             this.port = _port;
@@ -61,6 +62,7 @@ namespace NORVOLIA
         /// </summary>
         public void binds(String _ip, int _port, String _sid, String _password)
         {
+            clearConnection();
             this.useSSL = true;
             this.ip = _ip;
             this.port = _port;
@@ -126,7 +128,15 @@ namespace NORVOLIA
             // AutoBind is off so the bind happens here, and a bad service password fails now
             // rather than on the first search.
             loginConn.AutoBind = false;
-            loginConn.Bind();
+            try
+            {
+                loginConn.Bind();
+            }
+            catch
+            {
+                loginConn.Dispose();
+                throw;
+            }
 
             conn = loginConn;
 

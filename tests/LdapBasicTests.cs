@@ -1,5 +1,6 @@
 using System;
 using System.Configuration;
+using System.DirectoryServices.Protocols;
 using System.Security.Cryptography.X509Certificates;
 using Xunit;
 
@@ -30,6 +31,15 @@ namespace NORVOLIA
         {
             Exception e = Assert.Throws<Exception>(() => connect("wrong"));
             Assert.StartsWith("1:", e.Message);
+        }
+
+        [Fact]
+        public void bindsAgainSearchesAsTheNewAccount()
+        {
+            LdapBasic ldap = connect();
+            Assert.Equal("IT", ldap.getUserOUID("alice"));
+            ldap.binds(setting("LDAP.Server"), int.Parse(setting("LDAP.Port")), "cn=alice,ou=IT,ou=HQ,o=NORVOLIA", "Passw0rd");
+            Assert.Throws<DirectoryOperationException>(() => ldap.getUserOUID("alice"));
         }
 
         [Fact]
@@ -76,7 +86,9 @@ namespace NORVOLIA
         [Fact]
         public void getUserOUIDGivesTheNearestUnit()
         {
-            Assert.Equal("IT", connect().getUserOUID("alice"));
+            LdapBasic ldap = connect();
+            Assert.Equal("IT", ldap.getUserOUID("alice"));
+            Assert.Null(ldap.getUserOUID("carol"));
         }
 
         [Fact]
