@@ -353,10 +353,10 @@ namespace NORVOLIA
             {
                 foreach (String attribute in attributes)
                 {
-                    DirectoryAttribute expTime = entry.Attributes[attribute];
-                    if (expTime != null)
+                    DirectoryAttribute directoryAttribute = entry.Attributes[attribute];
+                    if (directoryAttribute != null)
                     {
-                        string[] values = (string[])expTime.GetValues(typeof(string));
+                        string[] values = (string[])directoryAttribute.GetValues(typeof(string));
                         if (values == null || values.Length == 0)
                         {
                             // Add throws on a repeated key, so the names in attributes must differ
@@ -406,10 +406,10 @@ namespace NORVOLIA
 
             foreach (SearchResultEntry entry in results.Entries)
             {
-                DirectoryAttribute expTime = entry.Attributes[attr];
-                if (expTime != null)
+                DirectoryAttribute directoryAttribute = entry.Attributes[attr];
+                if (directoryAttribute != null)
                 {
-                    string[] values = (string[])expTime.GetValues(typeof(string));
+                    string[] values = (string[])directoryAttribute.GetValues(typeof(string));
                     foreach(string value in values)
                         ret.Add(value);
                 }

@@ -20,12 +20,12 @@ namespace NORVOLIA
                     string baseDN = ConfigurationManager.AppSettings["LDAP.BaseDN"];
                     // The BaseDN setting is passed as the bind account and the Pwd setting as its
                     // password.
-                    string sid = ConfigurationManager.AppSettings["LDAP.Pwd"];
+                    string ldapPwd = ConfigurationManager.AppSettings["LDAP.Pwd"];
 
                     try
                     {
                         Console.WriteLine("Calling binds() method...");
-                        runLDAP.binds(ldapURL, ldapPort, baseDN, sid);
+                        runLDAP.binds(ldapURL, ldapPort, baseDN, ldapPwd);
                     }
                     catch (Exception exBind)
                     {
